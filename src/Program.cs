@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
+class Program
+{
+    static void Main()
+    {
+        try
+        {
+            // LoadFrom throws if the file is absent, skipping every later check; the catch prints
+            // the exception instead.
+            var asm = Assembly.LoadFrom(@"C:\Program Files\ATAS X\OFT.Rendering.dll");
+            // GetType returns null rather than throwing when the name is not found.
+            var type = asm.GetType("OFT.Rendering.RenderPen");
+            if (type != null)
+            {
+                foreach (var c in type.GetConstructors())
+                {
+                    Console.WriteLine(c.ToString());
+                }
+            }
+            else
+            {
+                Console.WriteLine("RenderPen not found");
+            }
+
+            // Only the first type whose name contains either text is reported; others matching are
+            // ignored. GetTypes throws ReflectionTypeLoadException if any type cannot load, which
+            // the outer catch prints.
+            var enumType = asm.GetTypes().FirstOrDefault(t => t.Name.Contains("DashStyle") || t.Name.Contains("LineStyle"));
+            if (enumType != null)
+            {
+                Console.WriteLine("Enum found: " + enumType.FullName);
+            }
+
+            var asmInd = Assembly.LoadFrom(@"C:\Program Files\ATAS X\ATAS.Indicators.dll");
+            var enumType2 = asmInd.GetTypes().FirstOrDefault(t => t.Name.Contains("DashStyle") || t.Name.Contains("LineStyle"));
+            if (enumType2 != null)
+            {
+                Console.WriteLine("ATAS Enum found: " + enumType2.FullName);
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex.ToString());
+        }
+    }
+}
