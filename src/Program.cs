@@ -1,16 +1,18 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 
 class Program
 {
-    static void Main()
+    static void Main(string[] args)
     {
+        var atasDir = args.Length > 0 ? args[0] : @"C:\Program Files\ATAS X";
         try
         {
             // LoadFrom throws if the file is absent, skipping every later check; the catch prints
             // the exception instead.
-            var asm = Assembly.LoadFrom(@"C:\Program Files\ATAS X\OFT.Rendering.dll");
+            var asm = Assembly.LoadFrom(Path.Combine(atasDir, "OFT.Rendering.dll"));
             // GetType returns null rather than throwing when the name is not found.
             var type = asm.GetType("OFT.Rendering.RenderPen");
             if (type != null)
@@ -34,7 +36,7 @@ class Program
                 Console.WriteLine("Enum found: " + enumType.FullName);
             }
 
-            var asmInd = Assembly.LoadFrom(@"C:\Program Files\ATAS X\ATAS.Indicators.dll");
+            var asmInd = Assembly.LoadFrom(Path.Combine(atasDir, "ATAS.Indicators.dll"));
             var enumType2 = asmInd.GetTypes().FirstOrDefault(t => t.Name.Contains("DashStyle") || t.Name.Contains("LineStyle"));
             if (enumType2 != null)
             {

@@ -152,7 +152,7 @@ namespace CalvoRia.Streaming
         {
             try 
             {
-                string url = "https://api.calvoria.com/negotiate";
+                string url = Environment.GetEnvironmentVariable("CALVORIA_NEGOTIATE_URL") ?? "https://api.calvoria.com/negotiate";
                 LogInfo?.Invoke($"[NEGOTIATE] Starting request to {url}");
                 LogInfo?.Invoke($"[NEGOTIATE] Using Key: {(string.IsNullOrEmpty(apiKey) ? "NULL" : "(len " + apiKey.Length + ")")}");
 
