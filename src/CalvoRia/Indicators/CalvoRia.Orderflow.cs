@@ -62,7 +62,7 @@ namespace CalvoRia.Indicators
 
         // Tracking fields
         private double _barHitsSum = 0;
-        private string _lastRegisteredKey;
+        internal string _lastRegisteredKey;
         private CalvoriaTicker _lastRegisteredTicker;
 
         #endregion

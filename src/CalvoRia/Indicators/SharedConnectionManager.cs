@@ -151,7 +151,8 @@ namespace CalvoRia.Indicators
 
         public static void Unregister(CalvoRia_Orderflow_Live indicator)
         {
-            string apiKey = indicator.ApiKey?.Trim();
+            // The key it was registered with, which a settings change may already have replaced.
+            string apiKey = indicator._lastRegisteredKey;
             if (string.IsNullOrWhiteSpace(apiKey)) return;
 
             lock (_lock)

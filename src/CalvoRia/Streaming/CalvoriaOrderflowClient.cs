@@ -92,6 +92,8 @@ namespace CalvoRia.Streaming
         public async Task StopAsync(CancellationToken ct = default)
         {
             if (_rxTask == null) return;
+            // A receive loop that already ended has reported its own Disconnected.
+            bool lossReported = _rxTask.IsCompleted;
             try
             {
                 _cts?.Cancel();
@@ -107,7 +109,7 @@ namespace CalvoRia.Streaming
             finally
             {
                 Cleanup();
-                Disconnected?.Invoke(this, EventArgs.Empty);
+                if (!lossReported) Disconnected?.Invoke(this, EventArgs.Empty);
             }
         }
 
