@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using CalvoRia.Indicators;
 using Xunit;
@@ -82,6 +85,33 @@ namespace CalvoRia.Tests
             Assert.True(await Host.WaitUntil(() => es.Value(Pos) != 0 && nq.Value(Pos) != 0));
             Assert.Equal(1m, es.Value(Pos));
             Assert.Equal(2m, nq.Value(Pos));
+        }
+
+        [Fact]
+        public async Task SharedConnection_StartsWhileIndicatorsKeepRegistering()
+        {
+            var log = Console.Error;
+            Console.SetError(TextWriter.Null); // thousands of registrations
+            try
+            {
+                // The start sets every subscriber's status while more indicators register.
+                for (int round = 0; round < 10; round++)
+                {
+                    using var service = new Service();
+                    var indicators = new List<CalvoRia_Orderflow_Live>();
+                    while (service.Joins("ES_SPX") == 0 && indicators.Count < 2000)
+                        indicators.Add(Host.Start(service.Key));
+                    bool joined = await Host.WaitUntil(() => service.Joins("ES_SPX") > 0, 5);
+                    service.Server.Publish("ES_SPX 0 1 0 0 0 0");
+                    bool plotted = await Host.WaitUntil(() => indicators.TrueForAll(x => x.Value(Pos) == 1), 5);
+                    foreach (var x in indicators) x.Dispose();
+                    Assert.True(joined && plotted, $"round {round}");
+                }
+            }
+            finally
+            {
+                Console.SetError(log);
+            }
         }
 
         [Fact]

@@ -427,6 +427,8 @@ namespace CalvoRia.Indicators
                 {
                     // Skipped if every subscriber unregistered during the delay.
                     if (mc.Subscribers.Count == 0) return;
+                    // Ends the old connection's session-close watcher.
+                    mc.Cts?.Cancel();
                     mc.Client?.Dispose();
                     mc.Client = null;
                     mc.JoinedGroups.Clear();
@@ -438,13 +440,16 @@ namespace CalvoRia.Indicators
         }
 
         /// <summary>
-        /// Callers invoke this both inside and outside _lock. UpdateStatus runs on the calling
-        /// thread for every subscriber.
+        /// Callers invoke this both inside and outside _lock; it takes _lock itself. UpdateStatus
+        /// runs on the calling thread for every subscriber.
         /// </summary>
         private static void SetStatus(ManagedClient mc, string status)
         {
-            foreach (var sub in mc.Subscribers)
-                sub.UpdateStatus(status);
+            lock (_lock)
+            {
+                foreach (var sub in mc.Subscribers)
+                    sub.UpdateStatus(status);
+            }
         }
     }
 }

@@ -84,6 +84,7 @@ namespace CalvoRia.Streaming
             }
             catch (Exception ex)
             {
+                Cleanup();
                 Error?.Invoke(this, new Exception("Failed to start CalvoRia client: " + ex.Message, ex));
                 throw;
             }
@@ -207,7 +208,7 @@ namespace CalvoRia.Streaming
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 LogError?.Invoke($"[NEGOTIATE] EXCEPTION: {ex.Message}");
                 throw new InvalidOperationException("Error en /negotiate: " + ex.Message, ex);
@@ -225,18 +226,20 @@ namespace CalvoRia.Streaming
 
         private async Task ReceiveLoopAsync(CancellationToken ct)
         {
-            if (_ws == null) return;
+            // StopAsync may dispose and null _ws while this loop runs.
+            var ws = _ws;
+            if (ws == null) return;
 
             var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(256 * 1024);
             try
             {
-                while (!ct.IsCancellationRequested && _ws.State == WebSocketState.Open)
+                while (!ct.IsCancellationRequested && ws.State == WebSocketState.Open)
                 {
                     var sb = new StringBuilder();
                     WebSocketReceiveResult result;
                     do
                     {
-                        result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct).ConfigureAwait(false);
+                        result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct).ConfigureAwait(false);
                         if (result.MessageType == WebSocketMessageType.Close) return;
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
@@ -248,6 +251,7 @@ namespace CalvoRia.Streaming
                 }
             }
             catch (OperationCanceledException) { }
+            catch (Exception) when (ct.IsCancellationRequested) { }
             catch (Exception ex)
             {
                 var errorHandler = Error;
