@@ -420,8 +420,8 @@ namespace CalvoRia.Indicators
                 }
 
                 SetStatus(mc, "Reconnecting in 30 s…");
-                // Waits a fixed 30 s, matching MinNegotiateInterval, before the forced restart.
-                await Task.Delay(30_000).ConfigureAwait(false);
+                // Waits MinNegotiateInterval before the forced restart.
+                await Task.Delay(MinNegotiateInterval).ConfigureAwait(false);
 
                 lock (_lock)
                 {
