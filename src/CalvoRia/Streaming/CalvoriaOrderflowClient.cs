@@ -254,8 +254,7 @@ namespace CalvoRia.Streaming
             catch (Exception) when (ct.IsCancellationRequested) { }
             catch (Exception ex)
             {
-                var errorHandler = Error;
-                errorHandler?.Invoke(this, ex);
+                Error?.Invoke(this, ex);
             }
             finally
             {
@@ -308,8 +307,7 @@ namespace CalvoRia.Streaming
                 // 4. Parse Inner Message
                 var msg = orderflow_proto.Orderflow.Parser.ParseFrom(payload);
                 
-                var msgHandler = OrderflowReceived;
-                msgHandler?.Invoke(this, new OrderflowReceivedEventArgs(msg));
+                OrderflowReceived?.Invoke(this, new OrderflowReceivedEventArgs(msg));
             }
             catch (Exception ex) 
             {
