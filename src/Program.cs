@@ -37,10 +37,10 @@ class Program
             }
 
             var asmInd = Assembly.LoadFrom(Path.Combine(atasDir, "ATAS.Indicators.dll"));
-            var enumType2 = asmInd.GetTypes().FirstOrDefault(t => t.Name.Contains("DashStyle") || t.Name.Contains("LineStyle"));
-            if (enumType2 != null)
+            var atasEnumType = asmInd.GetTypes().FirstOrDefault(t => t.Name.Contains("DashStyle") || t.Name.Contains("LineStyle"));
+            if (atasEnumType != null)
             {
-                Console.WriteLine("ATAS Enum found: " + enumType2.FullName);
+                Console.WriteLine("ATAS Enum found: " + atasEnumType.FullName);
             }
         }
         catch (Exception ex)
